@@ -1,0 +1,14 @@
+using System.Net.WebSockets;
+using System.Text.Json;
+using Microsoft.AspNetCore.Http.Features;
+using Microsoft.AspNetCore.WebSockets;
+using NAudio.Wave;
+using TelroRen;
+
+public sealed record MainKnobRequest(int Function, int Value);
+/// <summary>
+/// A long carries frequencies above about 2.1 GHz, which an int cannot hold.
+/// </summary>
+public sealed record FrequencySetRequest(long FrequencyHz);
+internal record ModeSelection(string Mode);
+public sealed record PanelActionRequest(long Value);
