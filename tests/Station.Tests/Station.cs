@@ -19,7 +19,8 @@ public sealed class Station : IDisposable
     readonly List<(Process Process, StringBuilder Output)> started = [];
 
     public string Home { get; } = Directory.CreateTempSubdirectory("station-").FullName;
-    public string DataDir => Path.Combine(Home, ".local", "share");
+    // GetFolderPath answers "" for LocalApplicationData until the folder exists.
+    public string DataDir => Directory.CreateDirectory(Path.Combine(Home, ".local", "share")).FullName;
     public string CredentialsDir => Path.Combine(DataDir, "MELDANIX Software Works", "MELDANIX RemoteWEB", "Credentials");
     public string RadioSettingsFile => Path.Combine(CredentialsDir, "radio-settings.json");
     public string KeyFile => Path.Combine(CredentialsDir, "gateway-access-key.txt");
