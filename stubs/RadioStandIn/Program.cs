@@ -193,15 +193,15 @@ sealed class RadioStandIn(string user, string password)
         byte[] ok = [0xfb], ng = [0xfa];
         if (!poweredOn)
         {
-            // In standby only power-on is answered. Waking restarts the LAN streams, so the Host's
-            // old session goes quiet and it logs in again.
+            // In standby only power-on is taken. Waking restarts the LAN streams with no reply, so
+            // the Host's old session goes quiet and it logs in again.
             if (body is not [0x18, 0x01]) return [];
             poweredOn = true;
             foreach (var streams in peers.Values) streams.Clear();
             tokens.Clear();
             scopePeer = null;
             Console.WriteLine("Power on: LAN streams restarted");
-            return [ok];
+            return [];
         }
         switch (body)
         {
