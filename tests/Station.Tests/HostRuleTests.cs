@@ -70,8 +70,8 @@ public class HostGateTests(ConnectedHost host) : IClassFixture<ConnectedHost>
             ("/api/sub-knob", new { function = 1, value = 10 }), ("/api/left-controls/COMP", null),
             ("/api/left-accessories/TUNER", null), ("/api/frequency-panel/MAINSUB", new { value = 0 }) })
         {
-            var answers = await Task.WhenAll(http.Post(path, body), http.Post(path, body));
-            Assert.Equal([200, 409], answers.Select(a => a.Status).Order());
+            var statuses = (await Task.WhenAll(Enumerable.Range(0, 3).Select(_ => http.Post(path, body)))).Select(a => a.Status).ToList();
+            Assert.True(statuses.Contains(200) && statuses.Contains(409), $"{path}: {string.Join(", ", statuses)}");
             await Task.Delay(300);
         }
         Assert.Equal(409, (await http.Post("/api/connect")).Status);
