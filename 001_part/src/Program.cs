@@ -864,15 +864,15 @@ style="display:block;width:100%;margin:12px 0;padding:10px"></label>
             apiCommand.StartsWith("/api/left-controls/", StringComparison.Ordinal);
 
         // The prefix rules below override the broad StartsWith above. "/api/multi-popup/3" and
-        // "/api/multi-popup/state/2" pass; "/api/multi-popup/6" and "/api/multi-popup/state/3" do
-        // not.
+        // "/api/multi-popup/state/3" pass; "/api/multi-popup/6" and "/api/multi-popup/state/4" do
+        // not. The states are those the Host toggles: 2, 3 and 5.
         if (apiCommand.StartsWith("/api/multi-popup/", StringComparison.Ordinal))
         {
             var popup = apiCommand["/api/multi-popup/".Length..];
             radioCommandAllowed =
                 (int.TryParse(popup, out var popupIndex) && popupIndex is >= 0 and <= 5) ||
                 (popup.StartsWith("state/", StringComparison.Ordinal) &&
-                 int.TryParse(popup["state/".Length..], out var popupState) && popupState is >= 0 and <= 2);
+                 int.TryParse(popup["state/".Length..], out var popupState) && popupState is 2 or 3 or 5);
         }
 
         if (apiCommand.StartsWith("/api/frequency-panel/", StringComparison.Ordinal))
@@ -1351,13 +1351,13 @@ style="display:block;width:100%;margin:12px 0;padding:10px"></label>
                 context.RequestAborted);
             context.Response.ContentType = "text/plain; charset=utf-8";
             await context.Response.WriteAsync(
-                $"HOST REACHABLE (HTTP {(int)response.StatusCode}); RADIO ACCESS STILL DISABLED.\\n");
+                $"HOST REACHABLE (HTTP {(int)response.StatusCode}); RADIO ACCESS STILL DISABLED.\n");
         }
         catch (Exception)
         {
             context.Response.StatusCode = StatusCodes.Status503ServiceUnavailable;
             await context.Response.WriteAsync(
-                "HOST UNREACHABLE; RADIO ACCESS STILL DISABLED.\\n");
+                "HOST UNREACHABLE; RADIO ACCESS STILL DISABLED.\n");
         }
         return;
     }
@@ -1365,7 +1365,7 @@ style="display:block;width:100%;margin:12px 0;padding:10px"></label>
     // Fail closed: nothing is forwarded.
     context.Response.StatusCode = StatusCodes.Status403Forbidden;
     await context.Response.WriteAsync(
-        "MELDANIXRemoteWeb gateway: AUTHENTICATED, BUT RADIO ACCESS DISABLED.\\n");
+        "MELDANIXRemoteWeb gateway: AUTHENTICATED, BUT RADIO ACCESS DISABLED.\n");
 });
 
 app.Run();
