@@ -100,7 +100,7 @@ public class GatewayTests
         return socket;
     }
 
-    static async Task Eventually(Func<Task<bool>> check)
+    internal static async Task Eventually(Func<Task<bool>> check)
     {
         var deadline = DateTime.UtcNow.AddSeconds(10);
         while (!await check())
@@ -330,9 +330,9 @@ public class GatewayTests
     {
         using var station = await Start(radio: true);
         var http = await SignedIn(new CookieContainer());
-        var frequency = await Post(http, "/radio-frequency-set", "{\"frequencyHz\":7074000,\"extra\":1}");
-        Assert.Contains("\"requestedHz\":7074000", await frequency.Content.ReadAsStringAsync());
-        await Eventually(async () => (await http.GetStringAsync("/radio-status")).Contains("\"frequencyHz\":7074000"));
+        var frequency = await Post(http, "/radio-frequency-set", "{\"frequencyHz\":7100000,\"extra\":1}");
+        Assert.Contains("\"requestedHz\":7100000", await frequency.Content.ReadAsStringAsync());
+        await Eventually(async () => (await http.GetStringAsync("/radio-status")).Contains("\"frequencyHz\":7100000"));
         Assert.Equal(HttpStatusCode.OK, (await Post(http, "/radio-mode-set", "{\"mode\":\"CW\"}")).StatusCode);
         await Eventually(async () => (await http.GetStringAsync("/radio-status")).Contains("\"mode\":\"CW\""));
         var off = await Post(http, "/radio-face-power", "{\"command\":\"off\"}");
