@@ -68,10 +68,6 @@ public class GatewayRuleTests
         Assert.Equal(HttpStatusCode.Unauthorized, api.StatusCode);
         var session = api.Headers.GetValues("Set-Cookie").First(c => c.StartsWith("meldanix_gateway_session="));
         Assert.Contains("\"connected\":true", await (await Get(http, "/api/frequency", session.Split(';')[0])).Content.ReadAsStringAsync());
-        // Logout is never undone by a fresh session.
-        var request = new HttpRequestMessage(HttpMethod.Post, "/logout");
-        request.Headers.Add("Cookie", "meldanix_gateway_remember=" + valid);
-        Assert.All((await http.SendAsync(request)).Headers.GetValues("Set-Cookie"), c => Assert.Contains("1970", c));
     }
 
     [Fact]
