@@ -1203,9 +1203,10 @@ style="display:block;width:100%;margin:12px 0;padding:10px"></label>
         {
             using var document = await JsonDocument.ParseAsync(
                 context.Request.Body, cancellationToken: context.RequestAborted);
-            // TryGetInt64 rejects strings and fractions such as 14074000.5. Only 30,000 to
-            // 60,000,000 Hz inclusive is accepted.
+            // Strings, and through TryGetInt64 fractions such as 14074000.5, are rejected. Only
+            // 30,000 to 60,000,000 Hz inclusive is accepted.
             if (!document.RootElement.TryGetProperty("frequencyHz", out var element) ||
+                element.ValueKind != JsonValueKind.Number ||
                 !element.TryGetInt64(out var frequencyHz) ||
                 frequencyHz is < 30_000 or > 60_000_000)
             {

@@ -138,7 +138,7 @@ public class GatewayRuleTests
         foreach (var (path, body) in new[] {
             ("/radio-face-power", "{}"), ("/radio-face-power", "{\"command\":true}"), ("/radio-face-power", "{\"command\":\"On\"}"),
             ("/radio-frequency-set", "{\"frequencyHz\":29999}"), ("/radio-frequency-set", "{\"frequencyHz\":60000001}"),
-            ("/radio-frequency-set", "{\"frequencyHz\":7074000.5}"),
+            ("/radio-frequency-set", "{\"frequencyHz\":7074000.5}"), ("/radio-frequency-set", "{\"frequencyHz\":\"7074000\"}"),
             ("/radio-mode-set", "{\"mode\":\"cw\"}"), ("/radio-mode-set", "{\"mode\":3}") })
             Assert.True((await Post(http, path, body)).StatusCode == HttpStatusCode.BadRequest, path + " " + body);
         foreach (var hz in new[] { 30_000, 60_000_000 })

@@ -55,6 +55,7 @@ public class HostStartTests
         File.WriteAllBytes(pfx, certificate.Export(X509ContentType.Pfx, "pfx-pass"));
         station.StartHost(("MELDANIX_REMOTE_LAN_IP", "10.76.10.1"), ("MELDANIX_REMOTE_HTTPS_PFX", pfx), ("MELDANIX_REMOTE_HTTPS_PASSWORD", "pfx-pass"),
             ("MELDANIX_REMOTE_OPERATOR_USER", "op"), ("MELDANIX_REMOTE_OPERATOR_PASSWORD", "operator-pass"));
+        Assert.True(SpinWait.SpinUntil(() => Station.Listening(7611, "10.76.10.1"), 10000));
         using var http = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
         Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync("https://10.76.10.1:7611/health")).StatusCode);
         var wrong = new HttpRequestMessage(HttpMethod.Get, "https://10.76.10.1:7611/health");

@@ -65,6 +65,8 @@ public sealed class Station : IDisposable
 
     Process StartServer(string dll, string workingDirectory, int port, (string, string)[] environment)
     {
+        // A program ended by the test before may still hold the port for a moment.
+        SpinWait.SpinUntil(() => !Listening(port), 10000);
         var (process, output) = Start(dll, workingDirectory, [], environment);
         WaitFor(() => Listening(port), process, output, Path.GetFileNameWithoutExtension(dll));
         return process;
@@ -101,9 +103,9 @@ public sealed class Station : IDisposable
         }
     }
 
-    public static bool Listening(int port)
+    public static bool Listening(int port, string host = "127.0.0.1")
     {
-        try { using var client = new TcpClient("127.0.0.1", port); return true; }
+        try { using var client = new TcpClient(host, port); return true; }
         catch (SocketException) { return false; }
     }
 
