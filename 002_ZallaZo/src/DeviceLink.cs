@@ -5,7 +5,7 @@ namespace ZallaZo;
 
 internal static class DeviceLink
 {
-    private const string PublicAddress = "https://remote-station.example";
+    private const string PublicAddress = "https://radio-gateway.example";
 
     /// <summary>
     /// The copied link is /pair?t=&lt;expiry&gt;.&lt;hex HMAC-SHA256 over
@@ -15,7 +15,7 @@ internal static class DeviceLink
     internal static void CopyToClipboard()
     {
         var keyPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "MELDANIXRemoteWeb", "Gateway", "gateway-access-key.txt");
+            "MELDANIX Software Works", "MELDANIX RemoteWEB", "Credentials", "gateway-access-key.txt");
         if (!File.Exists(keyPath))
         {
             MessageBox.Show("Start the station once first so the gateway can create its access key.", "Device sign-in link",
@@ -33,7 +33,7 @@ internal static class DeviceLink
         using var hmac = new HMACSHA256(Convert.FromHexString(key));
         var obfuscated = Convert.ToHexString(hmac.ComputeHash(Encoding.UTF8.GetBytes("MELDANIX-PAIR:" + expires)));
         Clipboard.SetText($"{PublicAddress}/pair?t={expires}.{obfuscated}");
-        MessageBox.Show("Device sign-in link copied.\r\n\r\nOpen it once in the new device's browser. It works one time and expires in 15 minutes. After that, that device only needs https://remote-station.example\r\n\r\nSend it only to yourself. To sign out every remembered device, delete gateway-access-key.txt (in " + Path.GetDirectoryName(keyPath) + ") and restart the Gateway.",
+        MessageBox.Show("Device sign-in link copied.\r\n\r\nOpen it once in the new device's browser. It works one time and expires in 15 minutes. After that, that device only needs https://radio-gateway.example\r\n\r\nSend it only to yourself. To sign out every remembered device, delete gateway-access-key.txt (in " + Path.GetDirectoryName(keyPath) + ") and restart the Gateway.",
             "Device sign-in link", MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
 }

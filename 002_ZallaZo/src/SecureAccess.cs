@@ -19,7 +19,7 @@ internal static class SecureAccess
         var pass = true;
         var keyPath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "MELDANIXRemoteWeb", "Gateway", "gateway-access-key.txt");
+            "MELDANIX Software Works", "MELDANIX RemoteWEB", "Credentials", "gateway-access-key.txt");
         var gatewayInstalled = File.Exists(keyPath);
         report.AppendLine("Per-installation gateway key: " + (gatewayInstalled
             ? "PRESENT (contents hidden)" : "NOT YET CREATED (start Gateway first)"));
