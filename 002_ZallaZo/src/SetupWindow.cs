@@ -25,7 +25,7 @@ internal sealed class SetupWindow : Form
 
     internal SetupWindow()
     {
-        Text = "MELDANIX RemoteWEB Startup"; ClientSize = new Size(520, 600); StartPosition = FormStartPosition.CenterScreen;
+        Text = "MELDANIX RemoteWEB Startup"; ClientSize = new Size(520, 480); StartPosition = FormStartPosition.CenterScreen;
         Font = new Font("Segoe UI", 10f); Padding = new Padding(12);
         // Missing properties leave their fields blank. An unreadable file only shows a message.
         try { if (File.Exists(SettingsPath)) { using var doc = JsonDocument.Parse(File.ReadAllText(SettingsPath)); var r = doc.RootElement; if (r.TryGetProperty("RadioIp", out var i)) ip.Text = i.GetString() ?? ""; if (r.TryGetProperty("UserId", out var u)) user.Text = u.GetString() ?? ""; if (r.TryGetProperty("Password", out var p)) password.Text = p.GetString() ?? ""; } } catch { status.Text = "Existing settings could not be read; enter them again."; }
@@ -41,7 +41,8 @@ internal sealed class SetupWindow : Form
             Command("5 — Startup Integration", async () => await StartupIntegration.ShowAsync(this, Running(host), Running(gateway))),
             Command("Copy Device Sign-in Link", DeviceLink.CopyToClipboard),
         };
-        // Docking follows reverse add order, so the last row is added first.
+        // Docking follows reverse add order, so the last row is added first; Tab keeps the rows' order.
+        for (var i = 0; i < rows.Length; i++) rows[i].TabIndex = i;
         Array.Reverse(rows);
         foreach (var row in rows) Controls.Add(row);
     }
