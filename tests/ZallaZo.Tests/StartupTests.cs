@@ -16,12 +16,12 @@ public class StartupTests
             startup.Type("10.0.0.300", "operator", "pass");
             startup.Click("Save Radio Settings");
             Assert.Contains("Enter a valid radio IPv4 address.", startup.Labels);
-            startup.Type("::1", "operator", "pass");
-            startup.Click("Save Radio Settings");
-            Assert.Contains("Enter a valid radio IPv4 address.", startup.Labels);
             startup.Type("127.0.0.1", " ", "pass");
             startup.Click("Save Radio Settings");
             Assert.Contains("Enter the radio network user ID.", startup.Labels);
+            startup.Type("::1", "operator", "pass");
+            startup.Click("Save Radio Settings");
+            Assert.Contains("Enter a valid radio IPv4 address.", startup.Labels);
             startup.Type("127.0.0.1", "operator", "");
             startup.Click("Save Radio Settings");
             Assert.Contains("Enter the radio network password.", startup.Labels);
