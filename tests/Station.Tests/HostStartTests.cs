@@ -41,11 +41,16 @@ public class HostStartTests
     [Fact]
     public async Task LanHttpsAsksForTheOperatorLogin()
     {
-        Assert.True(NetworkInterface.GetAllNetworkInterfaces().All(n => n.NetworkInterfaceType == NetworkInterfaceType.Loopback || n.Name.StartsWith("lan")),
+        Assert.True(NetworkInterface.GetAllNetworkInterfaces().All(n => n.NetworkInterfaceType == NetworkInterfaceType.Loopback),
             "Run inside a network namespace of its own (see README).");
-        if (!NetworkInterface.GetAllNetworkInterfaces().Any(n => n.Name == "lan0"))
-            foreach (var command in new[] { "link add lan0 type veth peer name lan1", "addr add 10.76.10.1/24 dev lan0", "link set lan0 up", "link set lan1 up" })
-                Process.Start("ip", command).WaitForExit();
+        foreach (var command in new[] { "link add lan0 type veth peer name lan1", "addr add 10.76.10.1/24 dev lan0", "link set lan0 up", "link set lan1 up" })
+            Process.Start("ip", command).WaitForExit();
+        try { await HttpsAsksForTheOperatorLogin(); }
+        finally { Process.Start("ip", "link del lan0").WaitForExit(); }
+    }
+
+    static async Task HttpsAsksForTheOperatorLogin()
+    {
         using var station = new Station();
         station.WriteRadioSettings();
         using var key = RSA.Create(2048);
