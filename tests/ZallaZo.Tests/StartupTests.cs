@@ -69,12 +69,17 @@ public class StartupTests
     }
 
     [Fact]
-    public void SecureAccessPassesAgainstTheRunningGateway()
+    public void SecureAccessPassesAgainstTheRunningGatewayAndCopiesItsReport()
     {
         using var startup = new Startup();
         startup.StartStation();
         startup.Click("3 ");
-        Assert.Contains("BLOCK 3 LOCAL SECURITY CHECKS: PASS", startup.Report("Secure Access Readiness", "BLOCK 3"));
+        var dialog = startup.Dialog("Secure Access Readiness");
+        var report = startup.Report(dialog, "BLOCK 3");
+        Assert.Contains("BLOCK 3 LOCAL SECURITY CHECKS: PASS", report);
+        startup.Click(dialog, "Copy Report");
+        Startup.WaitFor(() => startup.On(() => Clipboard.GetText()) == report);
+        startup.Close(dialog);
     }
 
     [LoopbackOnlyFact]
