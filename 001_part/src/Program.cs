@@ -391,8 +391,8 @@ style="display:block;width:100%;margin:12px 0;padding:10px"></label>
 
         var supplied = context.Request.Query["t"].ToString();
         // Validity is checked first, so only genuine tokens are recorded. A second use of the same
-        // link fails TryAdd and counts as a failed attempt.
-        if (!PairingValid(supplied, expected) || !usedPairTokens.TryAdd(supplied, 0))
+        // link, in either letter case, fails TryAdd and counts as a failed attempt.
+        if (!PairingValid(supplied, expected) || !usedPairTokens.TryAdd(supplied.ToUpperInvariant(), 0))
         {
             if (Interlocked.Increment(ref loginFailures) >= 5)
             {
@@ -609,9 +609,12 @@ style="display:block;width:100%;margin:12px 0;padding:10px"></label>
         }
         catch (Exception)
         {
-            context.Response.StatusCode = StatusCodes.Status503ServiceUnavailable;
-            context.Response.ContentType = "application/json";
-            await context.Response.WriteAsync("{\"error\":\"Host audio devices unavailable\"}");
+            if (!context.Response.HasStarted)
+            {
+                context.Response.StatusCode = StatusCodes.Status503ServiceUnavailable;
+                context.Response.ContentType = "application/json";
+                await context.Response.WriteAsync("{\"error\":\"Host audio devices unavailable\"}");
+            }
         }
         return;
     }
@@ -750,11 +753,12 @@ style="display:block;width:100%;margin:12px 0;padding:10px"></label>
         }
         Stat("OPEN");
         using var relayCts = CancellationTokenSource.CreateLinkedTokenSource(context.RequestAborted);
+        var downstreamRead = Task.CompletedTask;
         try
         {
             // Host-to-browser direction. Only text reads that end a message are passed on; binary
             // data from the Host is dropped.
-            var downstreamRead = Task.Run(async () =>
+            downstreamRead = Task.Run(async () =>
             {
                 var hostBuffer = new byte[2048];
                 try
@@ -803,9 +807,6 @@ style="display:block;width:100%;margin:12px 0;padding:10px"></label>
                 // Logs the first frame and every 100th to keep the trace file small.
                 if (frame == 1 || frame % 100 == 0) Stat("RELAY");
             }
-            relayCts.Cancel();
-            // Waits for the read task so it cannot touch the sockets after they are disposed.
-            try { await downstreamRead; } catch { }
         }
         catch (OperationCanceledException)
         {
@@ -815,6 +816,9 @@ style="display:block;width:100%;margin:12px 0;padding:10px"></label>
         }
         finally
         {
+            relayCts.Cancel();
+            // Waits for the read task so it cannot touch the sockets after they are disposed.
+            try { await downstreamRead; } catch { }
             Stat("CLOSE");
             Interlocked.Decrement(ref txAudioStreams);
             // CloseReceived is included so a close the peer started still gets its reply.
@@ -1356,9 +1360,12 @@ style="display:block;width:100%;margin:12px 0;padding:10px"></label>
         }
         catch (Exception)
         {
-            context.Response.StatusCode = StatusCodes.Status503ServiceUnavailable;
-            await context.Response.WriteAsync(
-                "HOST UNREACHABLE; RADIO ACCESS STILL DISABLED.\n");
+            if (!context.Response.HasStarted)
+            {
+                context.Response.StatusCode = StatusCodes.Status503ServiceUnavailable;
+                await context.Response.WriteAsync(
+                    "HOST UNREACHABLE; RADIO ACCESS STILL DISABLED.\n");
+            }
         }
         return;
     }

@@ -31,7 +31,9 @@ static partial class Program
         if (active == null) { ctx.Response.StatusCode = StatusCodes.Status503ServiceUnavailable; await ctx.Response.WriteAsync("IC-7610 LAN not connected."); return; }
         bool acquired = await txAudioGate.WaitAsync(0);
         if (!acquired) { ctx.Response.StatusCode = StatusCodes.Status409Conflict; await ctx.Response.WriteAsync("TX audio already in use."); return; }
-        using WebSocket socket = await ctx.WebSockets.AcceptWebSocketAsync();
+        WebSocket accepted;
+        try { accepted = await ctx.WebSockets.AcceptWebSocketAsync(); } catch { txAudioGate.Release(); throw; }
+        using WebSocket socket = accepted;
         using var watchdogCts = CancellationTokenSource.CreateLinkedTokenSource(ctx.RequestAborted);
         Task? watchdog = null;
         long hostFrames = 0;

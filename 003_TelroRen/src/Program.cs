@@ -114,7 +114,7 @@ static partial class Program
         }
         else
         {
-            builder.WebHost.UseUrls("http://0.0.0.0:7610");
+            builder.WebHost.UseUrls("http://127.0.0.1:7610");
         }
 
         app = builder.Build();
@@ -698,10 +698,13 @@ static partial class Program
     // Returns null when the LAN session is up, otherwise the failure result.
     static async Task<IResult?> ConnectRadioAsync()
     {
+        IcomLanPhase1? stale;
         lock (sync)
         {
             if (connecting || radio?.Connected == true) return Results.Conflict(new { error = "Already connected or connecting" });
             connecting = true;
+            stale = radio;
+            radio = null;
             error = "";
             status = "CONNECTING";
             scopeSamples = null;
@@ -714,6 +717,8 @@ static partial class Program
         IcomLanPhase1? candidate = null;
         try
         {
+            // A session that dropped is closed before the new login, as after a wake.
+            stale?.Dispose();
             string settingsPath = radioSettingsPath;
             if (!File.Exists(settingsPath)) throw new Exception("radio-settings.json is missing.");
             string json = File.ReadAllText(settingsPath);

@@ -175,6 +175,7 @@ public class GatewayTests
         Assert.NotNull(jar.GetCookies(new Uri(Origin))["meldanix_gateway_remember"]);
         Assert.Equal(HttpStatusCode.OK, (await http.GetAsync("/session-status")).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await Client().GetAsync(link)).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Client().GetAsync(link.ToLowerInvariant())).StatusCode);
     }
 
     [Fact]

@@ -30,6 +30,7 @@ public class HostStartTests
         using var http = new HttpClient();
         var body = await http.GetStringAsync("http://127.0.0.1:7610/health");
         Assert.Contains("\"radioConnected\":false", body);
+        Assert.False(Station.Listening(7610, "127.0.0.2"));
         Assert.Contains("radio-pass", File.ReadAllText(station.RadioSettingsFile));
         Assert.False(File.Exists(legacy));
     }

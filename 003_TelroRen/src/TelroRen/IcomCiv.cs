@@ -66,6 +66,8 @@ public sealed class IcomCiv : IDisposable, ISpectrumScopeProvider, IIcom7300Radi
             _port.DiscardInBuffer();
             _port.DiscardOutBuffer();
         }
+        // A reply that arrived before this probe must not end its wait.
+        _validReply.Reset();
         QueryFrequency();
         // Frames echoed back on the bus carry the two addresses the other way round and are
         // dropped by ParseFrame, so an echo cannot end this wait.
@@ -513,9 +515,9 @@ public sealed class IcomCiv : IDisposable, ISpectrumScopeProvider, IIcom7300Radi
             int start = FindPreamble();
             if (start < 0)
             {
-                // Without an FE FE pair, more than two buffered bytes are thrown away; two or
-                // fewer are kept for the next byte.
-                if (_rx.Count > 2) _rx.Clear();
+                // Without an FE FE pair, more than two buffered bytes are thrown away but the last,
+                // which may be the first FE of a frame; two or fewer are kept for the next byte.
+                if (_rx.Count > 2) _rx.RemoveRange(0, _rx.Count - 1);
                 return;
             }
             if (start > 0) _rx.RemoveRange(0, start);

@@ -489,11 +489,14 @@ namespace TelroRen
                         // picked as first.
                         ushort expectedSeq=expected.Value;
                         // A retransmit is asked once per missing number, and only when the next
-                        // held packet is at most 10 ahead. A second timeout for the same number,
-                        // or a wider gap, jumps expected to first and abandons everything in
-                        // between.
+                        // held packet is at most 10 ahead; the copy then gets another 100 ms. A
+                        // second timeout for the same number, or a wider gap, jumps expected to
+                        // first and abandons everything in between.
                         if(((ushort)(first-expectedSeq))<=10 && requested.Add(expectedSeq))
+                        {
                             audio.RequestRetransmit(expectedSeq,expectedSeq);
+                            gapSince=null;
+                        }
                         else
                         {
                             // Recover near the newest audio after a long outage, avoiding stale bursts.

@@ -102,6 +102,8 @@ sealed class RadioSetupForm : Form
                 string certDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MELDANIX Software Works", "MELDANIX RemoteWEB", "LanHttps");
                 Directory.CreateDirectory(certDir);
                 string pfx = Path.Combine(certDir, "lan_" + lanIp.ToString().Replace('.', '_') + ".pfx");
+                // A certificate that has expired, or that this operator password cannot open, is made anew.
+                if (File.Exists(pfx)) { try { using var existing = new System.Security.Cryptography.X509Certificates.X509Certificate2(pfx, operatorPassword.Text); if (existing.NotAfter <= DateTime.Now) File.Delete(pfx); } catch (System.Security.Cryptography.CryptographicException) { File.Delete(pfx); } }
                 if (!File.Exists(pfx))
                 {
                     using var key = System.Security.Cryptography.RSA.Create(3072);
