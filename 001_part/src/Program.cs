@@ -44,9 +44,7 @@ if (!File.Exists(keyFile))
     writer.WriteLine(generated);
 }
 
-var radioSettingsFile = Path.Combine(
-    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-    "MELDANIX Software Works", "MELDANIX RemoteWEB", "Credentials", "radio-settings.json");
+var radioSettingsFile = Path.Combine(credentialDirectory, "radio-settings.json");
 app.UseWebSockets(new WebSocketOptions
 {
     KeepAliveInterval = TimeSpan.FromSeconds(20)
@@ -76,7 +74,7 @@ static bool AllowedOrigin(HttpContext ctx)
 // HMAC-SHA256 keyed with the decoded access key over "MELDANIX-HO84:" plus the expiry text,
 // returned as 64 uppercase hex characters. A cookie is "<unix seconds>.<mac>", e.g. expiry text
 // "123" signs the bytes "MELDANIX-HO84:123".
-static string Cookie(string expiry, string secret)
+static string RememberCookieMac(string expiry, string secret)
 {
     using var mac = new HMACSHA256(Convert.FromHexString(secret));
     return Convert.ToHexString(mac.ComputeHash(Encoding.UTF8.GetBytes("MELDANIX-HO84:" + expiry)));
@@ -95,7 +93,7 @@ static bool RememberCookieValid(string? value, string secret)
         expiry <= DateTimeOffset.UtcNow.AddDays(366).ToUnixTimeSeconds() &&
         parts[1].Length == 64 && parts[1].All(Uri.IsHexDigit) &&
         CryptographicOperations.FixedTimeEquals(
-            Encoding.ASCII.GetBytes(Cookie(parts[0], secret)),
+            Encoding.ASCII.GetBytes(RememberCookieMac(parts[0], secret)),
             Encoding.ASCII.GetBytes(parts[1].ToUpperInvariant()));
 }
 
@@ -139,8 +137,8 @@ static bool CloudflarePublicHttps(HttpContext ctx)
 
 // Startup aborts unless the file holds exactly 64 hex characters after trimming. This same text is
 // the HMAC key and the bearer token, so any edit changes both.
-var expected = File.ReadAllText(keyFile).Trim();
-if (expected.Length != 64 || !expected.All(Uri.IsHexDigit))
+var accessKey = File.ReadAllText(keyFile).Trim();
+if (accessKey.Length != 64 || !accessKey.All(Uri.IsHexDigit))
     throw new InvalidOperationException("Gateway access key file is invalid. Refusing to start.");
 // One value per process. The server only compares it, so the five-minute MaxAge on the cookie is
 // what bounds how long a password check stays usable.
@@ -150,7 +148,7 @@ var pendingAuthToken = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
 var usedPairTokens = new System.Collections.Concurrent.ConcurrentDictionary<string, byte>();
 
 // Always sets the session cookie; the remember cookie only when asked, valid 365 days.
-void RememberCookie(HttpContext ctx, bool remember)
+void SetSessionCookies(HttpContext ctx, bool remember)
 {
     var secure = CloudflarePublicHttps(ctx);
     ctx.Response.Cookies.Append("meldanix_gateway_session", sessionToken, new CookieOptions
@@ -165,7 +163,7 @@ void RememberCookie(HttpContext ctx, bool remember)
 
     var expiry = DateTimeOffset.UtcNow.AddDays(365);
     var value = expiry.ToUnixTimeSeconds().ToString();
-    ctx.Response.Cookies.Append("meldanix_gateway_remember", value + "." + Cookie(value, expected), new CookieOptions
+    ctx.Response.Cookies.Append("meldanix_gateway_remember", value + "." + RememberCookieMac(value, accessKey), new CookieOptions
     {
         HttpOnly = true,
         SameSite = SameSiteMode.Strict,
@@ -184,7 +182,7 @@ app.Run(async context =>
     // session; an /api call or other method continues with the old cookie in this request and
     // fails its session check once.
     if (!(context.Request.Path == "/logout") &&
-        RememberCookieValid(context.Request.Cookies["meldanix_gateway_remember"], expected))
+        RememberCookieValid(context.Request.Cookies["meldanix_gateway_remember"], accessKey))
     {
         var cookie = context.Request.Cookies["meldanix_gateway_session"] ?? "";
         var bytes = Encoding.UTF8.GetBytes(cookie);
@@ -194,7 +192,7 @@ app.Run(async context =>
         {
             // A gateway restart creates a new random session. A valid
             // remember-me cookie silently mints that session.
-            RememberCookie(context, true);
+            SetSessionCookies(context, true);
             if (HttpMethods.IsGet(context.Request.Method) &&
                 !context.Request.Path.StartsWithSegments("/api"))
             {
@@ -375,7 +373,7 @@ style="display:block;width:100%;margin:12px 0;padding:10px"></label>
             Secure = CloudflarePublicHttps(context)
         });
         // Only the exact value "yes" asks for the 365-day remember cookie.
-        RememberCookie(context, form["remember"].ToString() == "yes");
+        SetSessionCookies(context, form["remember"].ToString() == "yes");
         context.Response.Redirect("/radio-live");
         return;
     }
@@ -392,7 +390,7 @@ style="display:block;width:100%;margin:12px 0;padding:10px"></label>
         var supplied = context.Request.Query["t"].ToString();
         // Validity is checked first, so only genuine tokens are recorded. A second use of the same
         // link, in either letter case, fails TryAdd and counts as a failed attempt.
-        if (!PairingValid(supplied, expected) || !usedPairTokens.TryAdd(supplied.ToUpperInvariant(), 0))
+        if (!PairingValid(supplied, accessKey) || !usedPairTokens.TryAdd(supplied.ToUpperInvariant(), 0))
         {
             if (Interlocked.Increment(ref loginFailures) >= 5)
             {
@@ -408,7 +406,7 @@ style="display:block;width:100%;margin:12px 0;padding:10px"></label>
         }
 
         Interlocked.Exchange(ref loginFailures, 0);
-        RememberCookie(context, true);
+        SetSessionCookies(context, true);
         context.Response.Redirect("/radio-live");
         return;
     }
@@ -747,11 +745,11 @@ style="display:block;width:100%;margin:12px 0;padding:10px"></label>
         var relayFrames = 0L;
         var relayBytes = 0L;
         var relayLog = Path.Combine(AppContext.BaseDirectory, "TxAudioGatewayTrace.log");
-        void Stat(string eventName)
+        void Trace(string eventName)
         {
             try { File.AppendAllText(relayLog, $"[{DateTime.UtcNow:O}] {eventName} FRAMES={Interlocked.Read(ref relayFrames)} BYTES={Interlocked.Read(ref relayBytes)}\n"); } catch { }
         }
-        Stat("OPEN");
+        Trace("OPEN");
         using var relayCts = CancellationTokenSource.CreateLinkedTokenSource(context.RequestAborted);
         var downstreamRead = Task.CompletedTask;
         try
@@ -805,7 +803,7 @@ style="display:block;width:100%;margin:12px 0;padding:10px"></label>
                 var frame = Interlocked.Increment(ref relayFrames);
                 Interlocked.Add(ref relayBytes, result.Count);
                 // Logs the first frame and every 100th to keep the trace file small.
-                if (frame == 1 || frame % 100 == 0) Stat("RELAY");
+                if (frame == 1 || frame % 100 == 0) Trace("RELAY");
             }
         }
         catch (OperationCanceledException)
@@ -819,7 +817,7 @@ style="display:block;width:100%;margin:12px 0;padding:10px"></label>
             relayCts.Cancel();
             // Waits for the read task so it cannot touch the sockets after they are disposed.
             try { await downstreamRead; } catch { }
-            Stat("CLOSE");
+            Trace("CLOSE");
             Interlocked.Decrement(ref txAudioStreams);
             // CloseReceived is included so a close the peer started still gets its reply.
             if (upstream.State == WebSocketState.Open || upstream.State == WebSocketState.CloseReceived)
@@ -851,7 +849,7 @@ style="display:block;width:100%;margin:12px 0;padding:10px"></label>
     // The allow-list is checked before the session, so a path outside it gets 403 even without a
     // cookie. Only the path is forwarded; any query string is dropped, and the path keeps the
     // browser's spelling.
-    if (context.Request.Path.StartsWithSegments("/api", out var apiPath))
+    if (context.Request.Path.StartsWithSegments("/api"))
     {
         var apiCommand = context.Request.Path.Value ?? "";
         bool radioStatusReadOnly = apiCommand is
@@ -912,11 +910,11 @@ style="display:block;width:100%;margin:12px 0;padding:10px"></label>
             return;
         }
 
-        var command = context.Request.Cookies["meldanix_gateway_session"] ?? "";
-        var commandBytes = Encoding.UTF8.GetBytes(command);
+        var cookie = context.Request.Cookies["meldanix_gateway_session"] ?? "";
+        var cookieBytes = Encoding.UTF8.GetBytes(cookie);
         var currentBytes = Encoding.UTF8.GetBytes(sessionToken);
-        if (commandBytes.Length != currentBytes.Length ||
-            !CryptographicOperations.FixedTimeEquals(commandBytes, currentBytes))
+        if (cookieBytes.Length != currentBytes.Length ||
+            !CryptographicOperations.FixedTimeEquals(cookieBytes, currentBytes))
         {
             context.Response.StatusCode = StatusCodes.Status401Unauthorized;
             context.Response.ContentType = "application/json";
@@ -947,8 +945,7 @@ style="display:block;width:100%;margin:12px 0;padding:10px"></label>
         {
             // A declared length over 4096 is refused early; the copied body is measured again
             // below because a chunked request declares none.
-            var requestLength = context.Request.ContentLength;
-            if (requestLength is > 4096)
+            if (context.Request.ContentLength is > 4096)
             {
                 context.Response.StatusCode = StatusCodes.Status413PayloadTooLarge;
                 return;
@@ -1323,11 +1320,11 @@ style="display:block;width:100%;margin:12px 0;padding:10px"></label>
         ? authorization[bearer.Length..].Trim()
         : "";
     var suppliedBearerBytes = Encoding.UTF8.GetBytes(suppliedBearer);
-    var expectedBytes = Encoding.UTF8.GetBytes(expected);
+    var accessKeyBytes = Encoding.UTF8.GetBytes(accessKey);
 
     // Exact byte comparison with the existing high-entropy token.
-    if (suppliedBearerBytes.Length != expectedBytes.Length ||
-        !CryptographicOperations.FixedTimeEquals(suppliedBearerBytes, expectedBytes))
+    if (suppliedBearerBytes.Length != accessKeyBytes.Length ||
+        !CryptographicOperations.FixedTimeEquals(suppliedBearerBytes, accessKeyBytes))
     {
         context.Response.StatusCode = StatusCodes.Status401Unauthorized;
         context.Response.Headers.WWWAuthenticate = "Bearer";
