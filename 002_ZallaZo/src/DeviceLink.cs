@@ -31,8 +31,8 @@ internal static class DeviceLink
         // Unix seconds 15 minutes ahead. For example, if now is 1000, this gives "1900".
         var expires = DateTimeOffset.UtcNow.AddMinutes(15).ToUnixTimeSeconds().ToString();
         using var hmac = new HMACSHA256(Convert.FromHexString(key));
-        var obfuscated = Convert.ToHexString(hmac.ComputeHash(Encoding.UTF8.GetBytes("MELDANIX-PAIR:" + expires)));
-        Clipboard.SetText($"{PublicAddress}/pair?t={expires}.{obfuscated}");
+        var signature = Convert.ToHexString(hmac.ComputeHash(Encoding.UTF8.GetBytes("MELDANIX-PAIR:" + expires)));
+        Clipboard.SetText($"{PublicAddress}/pair?t={expires}.{signature}");
         MessageBox.Show("Device sign-in link copied.\r\n\r\nOpen it once in the new device's browser. It works one time and expires in 15 minutes. After that, that device only needs https://radio-gateway.example\r\n\r\nSend it only to yourself. To sign out every remembered device, delete gateway-access-key.txt (in " + Path.GetDirectoryName(keyPath) + ") and restart the Gateway.",
             "Device sign-in link", MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
