@@ -13,7 +13,7 @@ static partial class Program
     static string httpsStartupLog;
     static string? operatorUser;
     static string? operatorPassword;
-    static IcomLanPhase1? radio;
+    static IcomLan? radio;
     static object sync;
     static int[]? scopeSamples;
     static long scopeVersion;
@@ -224,7 +224,7 @@ static partial class Program
 
     static void LogStartup(string message)
     {
-        string line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} [H/O43 R5] {message}";
+        string line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {message}";
         Console.WriteLine(line);
         try
         {
@@ -328,7 +328,7 @@ static partial class Program
         if (!acquired) return Results.Conflict(new { error = "MAIN knob command in progress." });
         try
         {
-            IcomLanPhase1? active;
+            IcomLan? active;
             lock (sync) active = radio?.Connected == true && radio.Active ? radio : null;
             if (active == null) return Results.BadRequest(new { error = "Connect and power on IC-7610 first." });
             await active.SetMainLevelAsync((byte)request.Function, request.Value);
@@ -360,7 +360,7 @@ static partial class Program
         if (!acquired) return Results.Conflict(new { error = "MULTI command busy" });
         try
         {
-            IcomLanPhase1? active;
+            IcomLan? active;
             lock (sync) active = radio?.Connected == true && radio.Active ? radio : null;
             if (active == null) return Results.BadRequest(new { error = "Connect radio first" });
             if (index == 3)
@@ -388,7 +388,7 @@ static partial class Program
         if (!acquired) return Results.Conflict(new { error = "MULTI command busy" });
         try
         {
-            IcomLanPhase1? active;
+            IcomLan? active;
             lock (sync) active = radio?.Connected == true && radio.Active ? radio : null;
             if (active == null) return Results.BadRequest(new { error = "Connect radio first" });
             if (index == 4)
@@ -410,7 +410,7 @@ static partial class Program
     {
         lock (sync)
         {
-            IcomLanPhase1? active = radio?.Connected == true && radio.Active ? radio : null;
+            IcomLan? active = radio?.Connected == true && radio.Active ? radio : null;
             return Results.Json(new
             {
                 connected = active != null,
@@ -439,7 +439,7 @@ static partial class Program
         if (!acquired) return Results.Conflict(new { error = "Frequency panel command in progress" });
         try
         {
-            IcomLanPhase1? active;
+            IcomLan? active;
             lock (sync) active = radio?.Connected == true && radio.Active ? radio : null;
             if (active == null) return Results.BadRequest(new { error = "Connect and power on IC-7610 first." });
             string key = action.ToUpperInvariant();
@@ -510,7 +510,7 @@ static partial class Program
     {
         lock (sync)
         {
-            IcomLanPhase1? active = radio?.Connected == true && radio.Active ? radio : null;
+            IcomLan? active = radio?.Connected == true && radio.Active ? radio : null;
             return Results.Json(new
             {
                 connected = active != null,
@@ -528,7 +528,7 @@ static partial class Program
         if (!acquired) return Results.Conflict(new { error = "Left accessory command in progress." });
         try
         {
-            IcomLanPhase1? active;
+            IcomLan? active;
             lock (sync) active = radio?.Connected == true && radio.Active ? radio : null;
             if (active == null) return Results.BadRequest(new { error = "Connect and power on IC-7610 first." });
             switch (control.ToUpperInvariant())
@@ -562,7 +562,7 @@ static partial class Program
         if (!acquired) return Results.Conflict(new { error = "SUB knob busy." });
         try
         {
-            IcomLanPhase1? active;
+            IcomLan? active;
             lock (sync) active = radio?.Connected == true && radio.Active ? radio : null;
             if (active == null) return Results.BadRequest(new { error = "Connect and power on IC-7610 first." });
             await active.SetSubLevelAsync((byte)request.Function, request.Value);
@@ -576,7 +576,7 @@ static partial class Program
     {
         lock (sync)
         {
-            IcomLanPhase1? active = radio?.Connected == true && radio.Active ? radio : null;
+            IcomLan? active = radio?.Connected == true && radio.Active ? radio : null;
             return Results.Json(new
             {
                 connected = active != null,
@@ -597,7 +597,7 @@ static partial class Program
         if (!acquired) return Results.Conflict(new { error = "Control request already in progress." });
         try
         {
-            IcomLanPhase1? active;
+            IcomLan? active;
             lock (sync) active = radio?.Connected == true && radio.Active ? radio : null;
             if (active == null) return Results.BadRequest(new { error = "IC-7610 LAN is not ACTIVE." });
             switch (control.ToUpperInvariant())
@@ -642,7 +642,7 @@ static partial class Program
         if (!acquired) return Results.Conflict(new { error = "Frequency request already in progress." });
         try
         {
-            IcomLanPhase1? active;
+            IcomLan? active;
             lock (sync) active = radio?.Connected == true && radio.Active ? radio : null;
             if (active == null) return Results.BadRequest(new { error = "Connect and power on the IC-7610 first." });
             await active.SetFrequencyAsync(request.FrequencyHz);
@@ -654,7 +654,7 @@ static partial class Program
 
     static async Task<IResult> SetModeAsync(ModeSelection request)
     {
-        IcomLanPhase1? active;
+        IcomLan? active;
         lock (sync) active = radio?.Connected == true && radio.Active ? radio : null;
         if (active == null) return Results.BadRequest(new { error = "Connect and power on the IC-7610 first." });
         string radioMode = (request.Mode ?? "").ToUpperInvariant() switch
@@ -698,7 +698,7 @@ static partial class Program
     // Returns null when the LAN session is up, otherwise the failure result.
     static async Task<IResult?> ConnectRadioAsync()
     {
-        IcomLanPhase1? stale;
+        IcomLan? stale;
         lock (sync)
         {
             if (connecting || radio?.Connected == true) return Results.Conflict(new { error = "Already connected or connecting" });
@@ -714,18 +714,17 @@ static partial class Program
             Array.Clear(meterValues);
             Array.Clear(meterUpdatedUtc);
         }
-        IcomLanPhase1? candidate = null;
+        IcomLan? candidate = null;
         try
         {
             // A session that dropped is closed before the new login, as after a wake.
             stale?.Dispose();
-            string settingsPath = radioSettingsPath;
-            if (!File.Exists(settingsPath)) throw new Exception("radio-settings.json is missing.");
-            string json = File.ReadAllText(settingsPath);
+            if (!File.Exists(radioSettingsPath)) throw new Exception("radio-settings.json is missing.");
+            string json = File.ReadAllText(radioSettingsPath);
             RadioSettings settings = JsonSerializer.Deserialize<RadioSettings>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? new RadioSettings();
             if (string.IsNullOrWhiteSpace(settings.RadioIp) || string.IsNullOrWhiteSpace(settings.UserId) || string.IsNullOrWhiteSpace(settings.Password))
                 throw new Exception("Fill in RadioIp, UserId and Password in radio-settings.json first.");
-            candidate = new IcomLanPhase1(settings.RadioIp, settings.UserId, settings.Password);
+            candidate = new IcomLan(settings.RadioIp, settings.UserId, settings.Password);
             candidate.ScopeRangeChanged += (low, high) =>
             {
                 lock (sync)
@@ -802,11 +801,11 @@ static partial class Program
         }
         catch (Exception ex)
         {
-            Console.Error.WriteLine("[H/O34 CONNECT] " + ex.GetType().Name + ": " + ex.Message);
+            Console.Error.WriteLine("[CONNECT] " + ex.GetType().Name + ": " + ex.Message);
             try
             {
                 string errorLog = Path.Combine(AppContext.BaseDirectory, "RadioConnectionError.log");
-                File.AppendAllText(errorLog, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [H/O36 CONNECT] {ex.GetType().FullName}: {ex.Message}{Environment.NewLine}{ex.StackTrace}{Environment.NewLine}");
+                File.AppendAllText(errorLog, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [CONNECT] {ex.GetType().FullName}: {ex.Message}{Environment.NewLine}{ex.StackTrace}{Environment.NewLine}");
             }
             catch { }
             candidate?.Dispose();
@@ -877,7 +876,7 @@ static partial class Program
     static async Task RebuildAfterWakeAsync(DateTime wakeRequestUtc)
     {
         await Task.Delay(6000);
-        IcomLanPhase1? stale;
+        IcomLan? stale;
         lock (sync)
         {
             if (powerRequestedUtc != wakeRequestUtc || lastFrequencyUtc > wakeRequestUtc || connecting) return;

@@ -1,5 +1,5 @@
 // Stand-in for the IC-7610's LAN interface, for running and testing the Host without the radio.
-// Written from what the Host's IcomLanPhase1 and IcomCiv send and read: it listens on 127.0.0.1
+// Written from what the Host's IcomLan and IcomCiv send and read: it listens on 127.0.0.1
 // UDP 50001 (control), 50002 (CI-V serial) and 50003 (audio) and checks the user ID and password
 // given as its two arguments.
 // Start: dotnet run --project stubs/RadioStandIn -- USER PASSWORD

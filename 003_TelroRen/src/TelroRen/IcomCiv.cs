@@ -75,8 +75,7 @@ public sealed class IcomCiv : IDisposable, ISpectrumScopeProvider, IIcom7300Radi
         SetConnected(ok);
         if (ok)
         {
-            // A real CI-V answer can echo the frequency command. Schedule the
-            // mode/filter query only after the probe instead of blocking here.
+            // A real CI-V answer can echo the frequency command, so the mode query waits 35 ms.
             Thread.Sleep(35);
             QueryMode();
         }
@@ -206,8 +205,7 @@ public sealed class IcomCiv : IDisposable, ISpectrumScopeProvider, IIcom7300Radi
     {
         // Only 2 selects the second antenna; any other value sends 0x00. ParseFrame maps the reply
         // back the same way.
-        byte ant = (byte)(antenna == 2 ? 1 : 0);
-        Send(0x12, ant, rxAntennaEnabled ? (byte)0x01 : (byte)0x00);
+        Send(0x12, (byte)(antenna == 2 ? 1 : 0), rxAntennaEnabled ? (byte)0x01 : (byte)0x00);
     }
     public void SetPreamp(int value) => Send(0x16, 0x02, (byte)Math.Clamp(value, 0, 2));
     public void SetAttenuatorDb(int db)
@@ -396,7 +394,7 @@ public sealed class IcomCiv : IDisposable, ISpectrumScopeProvider, IIcom7300Radi
             "FM" => 0x05,
             "CW-R" => 0x07,
             "RTTY-R" => 0x08,
-            _ => throw new ArgumentException("Unsupported H/O1 mode")
+            _ => throw new ArgumentException("Unsupported mode")
         };
         Send(0x06, code);
     }
@@ -592,12 +590,12 @@ public sealed class IcomCiv : IDisposable, ISpectrumScopeProvider, IIcom7300Radi
         }
         else if (command == 0x1A && f.Length >= 16 && f[5] == 0x01 && f[6] == 0x11 && f[7] == 0x01)
         {
-            // Five frequency bytes come first, then the mode at f[13] and the byte at f[14]. No
+            // Five frequency bytes come first, then the mode at f[13] and the filter at f[14]. No
             // event fires when the frequency decodes to zero.
-            long transmitFrequency = DecodeFrequency(f.Skip(8).Take(5).ToArray());
+            long frequencyHz = DecodeFrequency(f.Skip(8).Take(5).ToArray());
             string mode = DecodeMode(f[13]);
-            byte selectedChannel = f[14];
-            if (transmitFrequency > 0) GeneBandStackRead?.Invoke(transmitFrequency, mode, selectedChannel);
+            byte filter = f[14];
+            if (frequencyHz > 0) GeneBandStackRead?.Invoke(frequencyHz, mode, filter);
             valid = true;
         }
         else if (command == 0x27 && f.Length >= 10 && f[5] == 0x00)
@@ -754,17 +752,17 @@ public sealed class IcomCiv : IDisposable, ISpectrumScopeProvider, IIcom7300Radi
 
 
         // Both numbers are BCD. Every accepted frame must report 15 divisions in all.
-        int firstDivision = DecodeBcdByte(f[7]);
+        int divisionNumber = DecodeBcdByte(f[7]);
         int divisionCount = DecodeBcdByte(f[8]);
 
-        if (divisionCount != 15 || firstDivision < 1 || firstDivision > 15)
+        if (divisionCount != 15 || divisionNumber < 1 || divisionNumber > 15)
             return;
 
         lock (_scopeLock)
         {
             // A first division marks a new waveform set. Store it under its
             // explicit sequence number and assemble only complete sets.
-            if (firstDivision == 1)
+            if (divisionNumber == 1)
             {
                 // Division 1 starts a new set, so parts kept from an earlier set are discarded.
                 Array.Clear(_scopeDivisions);
@@ -815,7 +813,7 @@ public sealed class IcomCiv : IDisposable, ISpectrumScopeProvider, IIcom7300Radi
 
             byte[] colors = new byte[payloadLength];
             Array.Copy(f, 9, colors, 0, payloadLength);
-            _scopeDivisions[firstDivision] = colors;
+            _scopeDivisions[divisionNumber] = colors;
 
             // Nothing is emitted until all 14 data divisions are present. A division that arrives
             // twice replaces the earlier copy.

@@ -1,9 +1,3 @@
-using System.Drawing.Drawing2D;
-using System.IO.Compression;
-using System.Net.NetworkInformation;
-using System.Text.Json;
-using System.Threading;
-
 namespace TelroRen;
 
 internal static class RadioSetupDialog

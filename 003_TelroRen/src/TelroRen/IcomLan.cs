@@ -1,25 +1,14 @@
-using Microsoft.Extensions.Primitives;
 using NAudio.Wave;
 using System.Buffers.Binary;
-using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.IO.Compression;
 using System.Net;
-using System.Net.Http;
-using System.Net.Mail;
 using System.Net.Sockets;
-using System.Net.WebSockets;
-using System.Runtime.InteropServices;
-using System.Security;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
-using System.Threading.Channels;
-using System.Windows.Forms;
 
 namespace TelroRen
 {
-    public sealed class IcomLanPhase1 : IDisposable
+    public sealed class IcomLan : IDisposable
     {
         private readonly IPAddress radioIp;
         private readonly string user,password;
@@ -76,7 +65,7 @@ namespace TelroRen
 
         public long ScopePacketsSeen => Interlocked.Read(ref scopePacketsSeen);
         public long ScopeSweepsAccepted => Interlocked.Read(ref scopeSweepPacketsAccepted);
-        public IcomLanPhase1(string ip,string userId,string pw){radioIp=IPAddress.Parse(ip);user=userId;password=pw;stateParser.StateChanged+=s=>{FrequencyHz=s.FrequencyHz;Mode=s.Mode;FullStateChanged?.Invoke(s);StateChanged?.Invoke(FrequencyHz,Mode);};}
+        public IcomLan(string ip,string userId,string pw){radioIp=IPAddress.Parse(ip);user=userId;password=pw;stateParser.StateChanged+=s=>{FrequencyHz=s.FrequencyHz;Mode=s.Mode;FullStateChanged?.Invoke(s);StateChanged?.Invoke(FrequencyHz,Mode);};}
         /// <summary>
         /// Returns false only when the radio reports busy twice. The three worker tasks start only
         /// after a full login and share one cancellation source.
@@ -97,17 +86,17 @@ namespace TelroRen
                     // Bytes 48..51 equal to ff ff ff fe mean the radio is busy. The stream is torn
                     // down and login tried once more after 500 ms; a second busy reply returns
                     // false rather than throwing.
-                    bool captureBusy=reply.AsSpan(48,4).SequenceEqual(new byte[]{0xff,0xff,0xff,0xfe});
-                    if(!captureBusy)break;
+                    bool radioBusy=reply.AsSpan(48,4).SequenceEqual(new byte[]{0xff,0xff,0xff,0xfe});
+                    if(!radioBusy)break;
                     try{control.Disconnect();}catch{} try{control.Dispose();}catch{} control=null;
                     if(attempt==2)return false; Thread.Sleep(500);
                 }
                 // Bytes 26..31 of the login reply form the token. It is used for both auth
                 // requests, connection info, the one-minute renewal and the close message in
                 // Dispose.
-                stage="authentication token"; var idA=reply.Skip(26).Take(6).ToArray(); authId=idA;
-                stage="authentication request 02"; control.SendTracked(BuildAuth(control.LocalSid,control.RemoteSid,idA,0x02));
-                stage="authentication request 05"; control.SendTracked(BuildAuth(control.LocalSid,control.RemoteSid,idA,0x05));
+                stage="authentication token"; authId=reply.Skip(26).Take(6).ToArray();
+                stage="authentication request 02"; control.SendTracked(BuildAuth(control.LocalSid,control.RemoteSid,authId,0x02));
+                stage="authentication request 05"; control.SendTracked(BuildAuth(control.LocalSid,control.RemoteSid,authId,0x05));
                 stage="authentication/capabilities response";
                 byte[]? radioName=null;bool authDone=false;var deadline=DateTime.UtcNow.AddSeconds(6);
                 // The 168-byte capabilities packet (radio name at 66..81) and the 64-byte auth
@@ -115,7 +104,7 @@ namespace TelroRen
                 // packet goes out on each 600 ms of silence.
                 while(DateTime.UtcNow<deadline&&(!authDone||radioName==null)){var b=control.ReceiveOne(600);if(b.Length==0)control.SendIdle();else{if(b.Length==168&&b[0]==0xa8)radioName=b.Skip(66).Take(16).ToArray();if(b.Length==0x40&&b[0]==0x40&&b[21]==0x05)authDone=true;}}
                 if(!authDone||radioName==null)throw new TimeoutException("Authentication/capabilities incomplete.");
-                stage="connection-info request"; control.SendTracked(BuildConnInfo(control.LocalSid,control.RemoteSid,idA,radioName,user));
+                stage="connection-info request"; control.SendTracked(BuildConnInfo(control.LocalSid,control.RemoteSid,authId,radioName,user));
                 stage="connection-info response"; var status=control.WaitFor(b=>b.Length==0x90&&b[0]==0x90,"CONNINFO",6000);
                 // Byte 0x60 of the 144-byte status must be 1, otherwise the connection is
                 // abandoned.
@@ -131,7 +120,7 @@ namespace TelroRen
             {
                 // Any failure is logged with the stage reached and rethrown, so ConnectAsync
                 // faults instead of returning false.
-                Console.Error.WriteLine($"[H/O34 LAN] FAILED at {stage}: {ex.GetType().Name}: {ex.Message}");
+                Console.Error.WriteLine($"[LAN] FAILED at {stage}: {ex.GetType().Name}: {ex.Message}");
                 throw;
             }
         }
@@ -182,8 +171,8 @@ namespace TelroRen
                         {
                             // Each setting is followed by a read of the same control, so the
                             // polled state reflects what the radio reports back.
-                            serial.SendTracked(BuildSerialData(serial.LocalSid,serial.RemoteSid,civSeq++,C(0x16,0x22,(byte)requestedNb)));
-                            serial.SendTracked(BuildSerialData(serial.LocalSid,serial.RemoteSid,civSeq++,C(0x16,0x22)));
+                            serial.SendTracked(BuildSerialData(serial.LocalSid,serial.RemoteSid,civSeq++,CivFrame(0x16,0x22,(byte)requestedNb)));
+                            serial.SendTracked(BuildSerialData(serial.LocalSid,serial.RemoteSid,civSeq++,CivFrame(0x16,0x22)));
                         }
                         catch{}
                     }
@@ -194,8 +183,8 @@ namespace TelroRen
                     {
                         try
                         {
-                            serial.SendTracked(BuildSerialData(serial.LocalSid,serial.RemoteSid,civSeq++,C(0x16,0x40,(byte)requestedNr)));
-                            serial.SendTracked(BuildSerialData(serial.LocalSid,serial.RemoteSid,civSeq++,C(0x16,0x40)));
+                            serial.SendTracked(BuildSerialData(serial.LocalSid,serial.RemoteSid,civSeq++,CivFrame(0x16,0x40,(byte)requestedNr)));
+                            serial.SendTracked(BuildSerialData(serial.LocalSid,serial.RemoteSid,civSeq++,CivFrame(0x16,0x40)));
                         }
                         catch{}
                     }
@@ -211,8 +200,8 @@ namespace TelroRen
                             byte value=(byte)(requestedAntenna==2?1:0);
                             byte rx=(byte)((stateParser.State.RxAntennaEnabled??false)?1:0);
 
-                            serial.SendTracked(BuildSerialData(serial.LocalSid,serial.RemoteSid,civSeq++,C(0x12,value,rx)));
-                            serial.SendTracked(BuildSerialData(serial.LocalSid,serial.RemoteSid,civSeq++,C(0x12)));
+                            serial.SendTracked(BuildSerialData(serial.LocalSid,serial.RemoteSid,civSeq++,CivFrame(0x12,value,rx)));
+                            serial.SendTracked(BuildSerialData(serial.LocalSid,serial.RemoteSid,civSeq++,CivFrame(0x12)));
                         }
                         catch{}
                     }
@@ -223,8 +212,8 @@ namespace TelroRen
                     {
                         try
                         {
-                            serial.SendTracked(BuildSerialData(serial.LocalSid,serial.RemoteSid,civSeq++,C(0x16,0x02,(byte)requestedPreamp)));
-                            serial.SendTracked(BuildSerialData(serial.LocalSid,serial.RemoteSid,civSeq++,C(0x16,0x02)));
+                            serial.SendTracked(BuildSerialData(serial.LocalSid,serial.RemoteSid,civSeq++,CivFrame(0x16,0x02,(byte)requestedPreamp)));
+                            serial.SendTracked(BuildSerialData(serial.LocalSid,serial.RemoteSid,civSeq++,CivFrame(0x16,0x02)));
                         }
                         catch{}
                     }
@@ -241,8 +230,8 @@ namespace TelroRen
                             int db=requestedAttenuator<=0?0:Math.Clamp(((requestedAttenuator+2)/3)*3,3,45);
                             byte bcd=(byte)(((db/10)<<4)|(db%10));
 
-                            serial.SendTracked(BuildSerialData(serial.LocalSid,serial.RemoteSid,civSeq++,C(0x11,bcd)));
-                            serial.SendTracked(BuildSerialData(serial.LocalSid,serial.RemoteSid,civSeq++,C(0x11)));
+                            serial.SendTracked(BuildSerialData(serial.LocalSid,serial.RemoteSid,civSeq++,CivFrame(0x11,bcd)));
+                            serial.SendTracked(BuildSerialData(serial.LocalSid,serial.RemoteSid,civSeq++,CivFrame(0x11)));
                         }
                         catch{}
                     }
@@ -253,8 +242,8 @@ namespace TelroRen
                     {
                         try
                         {
-                            serial.SendTracked(BuildSerialData(serial.LocalSid,serial.RemoteSid,civSeq++,C(0x16,0x65,(byte)requestedIpPlus)));
-                            serial.SendTracked(BuildSerialData(serial.LocalSid,serial.RemoteSid,civSeq++,C(0x16,0x65)));
+                            serial.SendTracked(BuildSerialData(serial.LocalSid,serial.RemoteSid,civSeq++,CivFrame(0x16,0x65,(byte)requestedIpPlus)));
+                            serial.SendTracked(BuildSerialData(serial.LocalSid,serial.RemoteSid,civSeq++,CivFrame(0x16,0x65)));
                         }
                         catch{}
                     }
@@ -267,9 +256,9 @@ namespace TelroRen
                         {
                             // Switching off sends the two scope controls in the reverse of the
                             // order used to switch on.
-                            serial.SendTracked(BuildSerialData(serial.LocalSid,serial.RemoteSid,civSeq++,C(0x27,0x11,0x00)));
+                            serial.SendTracked(BuildSerialData(serial.LocalSid,serial.RemoteSid,civSeq++,CivFrame(0x27,0x11,0x00)));
 
-                            serial.SendTracked(BuildSerialData(serial.LocalSid,serial.RemoteSid,civSeq++,C(0x27,0x10,0x00)));
+                            serial.SendTracked(BuildSerialData(serial.LocalSid,serial.RemoteSid,civSeq++,CivFrame(0x27,0x10,0x00)));
                         }
                         catch{}
                     }
@@ -297,8 +286,8 @@ namespace TelroRen
 
                         try
                         {
-                            serial.SendTracked(BuildSerialData(serial.LocalSid,serial.RemoteSid,civSeq++,C(0x27,0x10,0x01)));
-                            serial.SendTracked(BuildSerialData(serial.LocalSid,serial.RemoteSid,civSeq++,C(0x27,0x11,0x01)));
+                            serial.SendTracked(BuildSerialData(serial.LocalSid,serial.RemoteSid,civSeq++,CivFrame(0x27,0x10,0x01)));
+                            serial.SendTracked(BuildSerialData(serial.LocalSid,serial.RemoteSid,civSeq++,CivFrame(0x27,0x11,0x01)));
                         }
                         catch{}
                     }
@@ -326,8 +315,7 @@ namespace TelroRen
         {
             try{txMic?.StopRecording();}catch{} try{txMic?.Dispose();}catch{}
             txMicBuffer=new(new NAudio.Wave.WaveFormat(48000,16,1)){BufferDuration=TimeSpan.FromMilliseconds(400),DiscardOnBufferOverflow=true,ReadFully=true};
-            int device=NAudio.Wave.WaveIn.DeviceCount>0?Math.Clamp(0,0,NAudio.Wave.WaveIn.DeviceCount-1):0;
-            txMic=new(){DeviceNumber=device,WaveFormat=new NAudio.Wave.WaveFormat(48000,16,1),BufferMilliseconds=20};
+            txMic=new(){DeviceNumber=0,WaveFormat=new NAudio.Wave.WaveFormat(48000,16,1),BufferMilliseconds=20};
             txMic.DataAvailable += (_,e)=>
             {
                 // Data is kept only while active, with TX requested and remote audio not selected.
@@ -619,7 +607,7 @@ namespace TelroRen
                             int mag=v==int.MinValue?int.MaxValue:Math.Abs(v);
                             if(mag>txPcmPeakDriven)txPcmPeakDriven=mag;
                             Interlocked.Increment(ref txPcmSamples);
-                            if(v<short.MinValue||v>32767)Interlocked.Increment(ref txPcmClipped);
+                            if(v<short.MinValue||v>short.MaxValue)Interlocked.Increment(ref txPcmClipped);
                             v=Math.Clamp(v,short.MinValue,short.MaxValue);
                             BinaryPrimitives.WriteInt16LittleEndian(pcm.AsSpan(p,2),(short)v);
                         }
@@ -743,7 +731,7 @@ namespace TelroRen
         {
             var s=serial;
             if(!Connected || s==null)throw new InvalidOperationException("Authenticated LAN serial stream required.");
-            s.SendTracked(BuildSerialData(s.LocalSid,s.RemoteSid,civSeq++,C(0x18,(byte)(powerOn?1:0))));
+            s.SendTracked(BuildSerialData(s.LocalSid,s.RemoteSid,civSeq++,CivFrame(0x18,(byte)(powerOn?1:0))));
             if(powerOn)
             {
                 // Repeat the power-on command a few times.
@@ -751,7 +739,7 @@ namespace TelroRen
                 {
                     Thread.Sleep(350);
                     if(!Connected)break;
-                    s.SendTracked(BuildSerialData(s.LocalSid,s.RemoteSid,civSeq++,C(0x18,0x01)));
+                    s.SendTracked(BuildSerialData(s.LocalSid,s.RemoteSid,civSeq++,CivFrame(0x18,0x01)));
                 }
             }
             // Force a fresh scope-enable request after the radio power request.
@@ -791,65 +779,65 @@ namespace TelroRen
         {
             var essential=new[]
             {
-                C(0x03), // frequency
-                C(0x04), // operating mode
-                C(0x15,0x02), // S-meter only
+                CivFrame(0x03), // frequency
+                CivFrame(0x04), // operating mode
+                CivFrame(0x15,0x02), // S-meter only
             };
 
-            foreach(var ack in essential)
-                s.SendTracked(BuildSerialData(s.LocalSid,s.RemoteSid,civSeq++,ack));
+            foreach(var command in essential)
+                s.SendTracked(BuildSerialData(s.LocalSid,s.RemoteSid,civSeq++,command));
 
             var commands=new[]
             {
-                C(0x15,0x11),
-                C(0x15,0x12),
-                C(0x15,0x13),
-                C(0x15,0x14),
-                C(0x15,0x15),
-                C(0x15,0x16),
-                C(0x15,0x17),
+                CivFrame(0x15,0x11),
+                CivFrame(0x15,0x12),
+                CivFrame(0x15,0x13),
+                CivFrame(0x15,0x14),
+                CivFrame(0x15,0x15),
+                CivFrame(0x15,0x16),
+                CivFrame(0x15,0x17),
 
-                C(0x14,0x0A),
-                C(0x14,0x0B),
-                C(0x14,0x13),
-                C(0x14,0x0D),
-                C(0x14,0x15),
-                C(0x14,0x01),
-                C(0x14,0x02),
-                C(0x14,0x03),
-                C(0x14,0x07),
-                C(0x14,0x08),
-                C(0x14,0x09),
-                C(0x14,0x0C),
+                CivFrame(0x14,0x0A),
+                CivFrame(0x14,0x0B),
+                CivFrame(0x14,0x13),
+                CivFrame(0x14,0x0D),
+                CivFrame(0x14,0x15),
+                CivFrame(0x14,0x01),
+                CivFrame(0x14,0x02),
+                CivFrame(0x14,0x03),
+                CivFrame(0x14,0x07),
+                CivFrame(0x14,0x08),
+                CivFrame(0x14,0x09),
+                CivFrame(0x14,0x0C),
 
-                C(0x16,0x22), // NB
-                C(0x16,0x41), // AUTO NOTCH
-                C(0x16,0x48), // MANUAL NOTCH
-                C(0x16,0x4E),
-                C(0x16,0x57), // notch width
-                C(0x16,0x32), // APF
-                C(0x16,0x4F), // TPF
-                C(0x16,0x02), // PREAMP
-                C(0x16,0x12), // AGC
-                C(0x16,0x16),
-                C(0x16,0x46), // VOX
-                C(0x16,0x44), // COMPRESSOR
-                C(0x16,0x45), // MONITOR
-                C(0x16,0x40), // NR
-                C(0x16,0x50), // DIGI-SEL
-                C(0x16,0x40),
-                C(0x16,0x41),
+                CivFrame(0x16,0x22), // NB
+                CivFrame(0x16,0x41), // AUTO NOTCH
+                CivFrame(0x16,0x48), // MANUAL NOTCH
+                CivFrame(0x16,0x4E),
+                CivFrame(0x16,0x57), // notch width
+                CivFrame(0x16,0x32), // APF
+                CivFrame(0x16,0x4F), // TPF
+                CivFrame(0x16,0x02), // PREAMP
+                CivFrame(0x16,0x12), // AGC
+                CivFrame(0x16,0x16),
+                CivFrame(0x16,0x46), // VOX
+                CivFrame(0x16,0x44), // COMPRESSOR
+                CivFrame(0x16,0x45), // MONITOR
+                CivFrame(0x16,0x40), // NR
+                CivFrame(0x16,0x50), // DIGI-SEL
+                CivFrame(0x16,0x40),
+                CivFrame(0x16,0x41),
 
-                C(0x0F),      // SPLIT
-                C(0x07,0xc2), // DUAL WATCH
-                C(0x07,0xd2), // MAIN/SUB select
-                C(0x11),      // attenuator
-                C(0x12),      // RX antenna and Ant.1/2
-                C(0x1c,0x00), // TX status
-                C(0x1c,0x01), // tuner
-                C(0x21,0x00), // RIT/delta-TX offset
-                C(0x21,0x01), // RIT
-                C(0x21,0x02), // delta-TX
+                CivFrame(0x0F),      // SPLIT
+                CivFrame(0x07,0xc2), // DUAL WATCH
+                CivFrame(0x07,0xd2), // MAIN/SUB select
+                CivFrame(0x11),      // attenuator
+                CivFrame(0x12),      // RX antenna and Ant.1/2
+                CivFrame(0x1c,0x00), // TX status
+                CivFrame(0x1c,0x01), // tuner
+                CivFrame(0x21,0x00), // RIT/delta-TX offset
+                CivFrame(0x21,0x01), // RIT
+                CivFrame(0x21,0x02), // delta-TX
             };
 
 
@@ -879,20 +867,20 @@ namespace TelroRen
                     // packets update just the trace data.
                     if(b[27]==0x00 && b[41]==0x00)
                     {
-                        byte span=b[30];
+                        byte scopeMode=b[30];
                         long low=0,high=0;
 
-                        // Spans 1..3 carry the low and high edges directly. Span 0 carries centre
+                        // Modes 1..3 carry the low and high edges directly. Mode 0 carries centre
                         // and half-span: centre 14,100,000 with half 50,000 gives
                         // 14,050,000..14,150,000, and low is floored at 1 Hz.
-                        if(span==0x01 || span==0x02 || span==0x03)
+                        if(scopeMode==0x01 || scopeMode==0x02 || scopeMode==0x03)
                         {
                             low =DecodeLanBcdFrequency(b,31);
                             high=DecodeLanBcdFrequency(b,36);
                         }
 
                         // Center mode: center frequency and half-span.
-                        else if(span==0)
+                        else if(scopeMode==0)
                         {
                             long center=DecodeLanBcdFrequency(b,31);
                             long halfSpan=DecodeLanBcdFrequency(b,36);
@@ -971,10 +959,10 @@ namespace TelroRen
         }
 
         /// <summary>
-        /// Wraps a command body in fe fe 98 e0 … fd, so C(0x16,0x22) gives fe fe 98 e0 16 22 fd.
+        /// Wraps a command body in fe fe 98 e0 … fd, so CivFrame(0x16,0x22) gives fe fe 98 e0 16 22 fd.
         /// </summary>
-        private static byte[] C(params byte[] body){var b=new byte[body.Length+5];b[0]=0xfe;b[1]=0xfe;b[2]=0x98;b[3]=0xe0;body.CopyTo(b,4);b[^1]=0xfd;return b;}
-        private static byte[] SubLevel(byte sub)=>C(0x29,0x01,0x14,sub);
+        private static byte[] CivFrame(params byte[] body){var b=new byte[body.Length+5];b[0]=0xfe;b[1]=0xfe;b[2]=0x98;b[3]=0xe0;body.CopyTo(b,4);b[^1]=0xfd;return b;}
+        private static byte[] SubLevel(byte sub)=>CivFrame(0x29,0x01,0x14,sub);
         public void ReadLatestGeneBandStack()
         {
             var s=serial;
@@ -1315,8 +1303,8 @@ namespace TelroRen
         public async Task SetTunerEnabledAsync(bool enabled)
         {
             var s=serial;if(s==null||!Active)return;
-            var start=new byte[]{0xfe,0xfe,0x98,0xe0,0x1c,0x01,(byte)(enabled?1:0),0xfd};
-            s.SendTracked(BuildSerialData(s.LocalSid,s.RemoteSid,civSeq++,start));
+            var command=new byte[]{0xfe,0xfe,0x98,0xe0,0x1c,0x01,(byte)(enabled?1:0),0xfd};
+            s.SendTracked(BuildSerialData(s.LocalSid,s.RemoteSid,civSeq++,command));
             await Task.Delay(80).ConfigureAwait(false);
             s=serial;if(s==null||!Active)return;
             var query=new byte[]{0xfe,0xfe,0x98,0xe0,0x1c,0x01,0xfd};
@@ -1464,21 +1452,21 @@ namespace TelroRen
         }
         private sealed class IcomUdpStream:IDisposable
         {
-            readonly UdpClient u;readonly IPEndPoint t;public uint LocalSid{get;}public uint RemoteSid{get;private set;}ushort seq=1;ushort pseq=1;ushort pingInnerSeq=unchecked((ushort)33540);
-            public IcomUdpStream(IPAddress a,int p){u=new(new IPEndPoint(IPAddress.Any,0));t=new(a,p);LocalSid=Sid(a,((IPEndPoint)u.Client.LocalEndPoint!).Port);}
+            readonly UdpClient udp;readonly IPEndPoint radioEndPoint;public uint LocalSid{get;}public uint RemoteSid{get;private set;}ushort seq=1;ushort pseq=1;ushort pingInnerSeq=33540;
+            public IcomUdpStream(IPAddress a,int p){udp=new(new IPEndPoint(IPAddress.Any,0));radioEndPoint=new(a,p);LocalSid=Sid(a,((IPEndPoint)udp.Client.LocalEndPoint!).Port);}
             public void Bootstrap()
             {
                 string stage="DISCOVERY";
                 try
                 {
-                    var q=H(3,0,LocalSid,0);            // The connect packet is deliberately sent twice.
-                    u.Send(q,q.Length,t);Thread.Sleep(40);u.Send(q,q.Length,t);
+                    var q=Header(3,0,LocalSid,0);            // The connect packet is deliberately sent twice.
+                    udp.Send(q,q.Length,radioEndPoint);Thread.Sleep(40);udp.Send(q,q.Length,radioEndPoint);
                     // The type-4 reply carries the radio's session id at 8..11, which every later
                     // packet on this stream uses.
                     var a=WaitFor(b=>b.Length==16&&LE(b,4)==4,"DISCOVERY",3500);
                     RemoteSid=BinaryPrimitives.ReadUInt32BigEndian(a.AsSpan(8,4));
-                    stage="READY";q=H(6,1,LocalSid,RemoteSid);u.Send(q,q.Length,t);
-                    Thread.Sleep(40);u.Send(q,q.Length,t);
+                    stage="READY";q=Header(6,1,LocalSid,RemoteSid);udp.Send(q,q.Length,radioEndPoint);
+                    Thread.Sleep(40);udp.Send(q,q.Length,radioEndPoint);
                     // The handshake completes only on a type-6 echo. A failure at either stage is
                     // logged with the stage name and rethrown.
                     WaitFor(b=>b.Length==16&&LE(b,4)==6,"READY",3500);
@@ -1487,9 +1475,9 @@ namespace TelroRen
                 {
                     try
                     {
-                        var local=(IPEndPoint)u.Client.LocalEndPoint!;
+                        var local=(IPEndPoint)udp.Client.LocalEndPoint!;
                         var log=Path.Combine(AppContext.BaseDirectory,"RadioConnectionError.log");
-                        File.AppendAllText(log,$"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [H/O37 UDP BOOTSTRAP] Stage={stage}; Destination={t.Address}:{t.Port}; LocalPort={local?.Port}; Error={ex.GetType().Name}; SocketError={(ex as SocketException)?.SocketErrorCode.ToString() ?? "n/a"}; Message={ex.Message}{Environment.NewLine}");
+                        File.AppendAllText(log,$"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [UDP BOOTSTRAP] Stage={stage}; Destination={radioEndPoint.Address}:{radioEndPoint.Port}; LocalPort={local?.Port}; Error={ex.GetType().Name}; SocketError={(ex as SocketException)?.SocketErrorCode.ToString() ?? "n/a"}; Message={ex.Message}{Environment.NewLine}");
                     }
                     catch{}
                     throw;
@@ -1499,18 +1487,18 @@ namespace TelroRen
             /// Overwrites bytes 6..7 of any packet with this stream's counter, so each tracked send
             /// uses up one sequence number.
             /// </summary>
-            public void SendTracked(byte[] p){BinaryPrimitives.WriteUInt16LittleEndian(p.AsSpan(6,2),seq++);u.Send(p,p.Length,t);}
+            public void SendTracked(byte[] p){BinaryPrimitives.WriteUInt16LittleEndian(p.AsSpan(6,2),seq++);udp.Send(p,p.Length,radioEndPoint);}
             public void SetPingSequence(ushort firstSeq) => pseq=firstSeq;
-            public void SendIdle(){var p=H(0,seq++,LocalSid,RemoteSid);u.Send(p,p.Length,t);}
+            public void SendIdle(){var p=Header(0,seq++,LocalSid,RemoteSid);udp.Send(p,p.Length,radioEndPoint);}
             /// <summary>
             /// The ping is 21 bytes of type 7, with the ping counter at 6, one random byte at 17
             /// and an inner counter little-endian at 18..19.
             /// </summary>
-            public void SendPing7(){var p=new byte[21];p[0]=21;p[4]=7;BinaryPrimitives.WriteUInt16LittleEndian(p.AsSpan(6,2),pseq++);BE(p,8,LocalSid);BE(p,12,RemoteSid);RandomNumberGenerator.Fill(p.AsSpan(17,1));p[18]=(byte)pingInnerSeq;p[19]=(byte)(pingInnerSeq>>8);p[20]=6;pingInnerSeq++;u.Send(p,p.Length,t);}
+            public void SendPing7(){var p=new byte[21];p[0]=21;p[4]=7;BinaryPrimitives.WriteUInt16LittleEndian(p.AsSpan(6,2),pseq++);BE(p,8,LocalSid);BE(p,12,RemoteSid);RandomNumberGenerator.Fill(p.AsSpan(17,1));p[18]=(byte)pingInnerSeq;p[19]=(byte)(pingInnerSeq>>8);p[20]=6;pingInnerSeq++;udp.Send(p,p.Length,radioEndPoint);}
             /// <summary>
             /// A type-1 packet with the missing number in the sequence field, sent twice.
             /// </summary>
-            public void RequestRetransmit(ushort first,ushort last){var p=new byte[16];p[0]=16;p[4]=1;BinaryPrimitives.WriteUInt16LittleEndian(p.AsSpan(6,2),first);BE(p,8,LocalSid);BE(p,12,RemoteSid);u.Send(p,p.Length,t);u.Send(p,p.Length,t);}
+            public void RequestRetransmit(ushort first,ushort last){var p=new byte[16];p[0]=16;p[4]=1;BinaryPrimitives.WriteUInt16LittleEndian(p.AsSpan(6,2),first);BE(p,8,LocalSid);BE(p,12,RemoteSid);udp.Send(p,p.Length,radioEndPoint);udp.Send(p,p.Length,radioEndPoint);}
             public void SendAudio(ushort audioSeq,ReadOnlySpan<byte> pcm)
             {
                 // Audio frame: a 4-byte little-endian length at 0, 0x80 at 16, the
@@ -1529,7 +1517,7 @@ namespace TelroRen
                 pcm.CopyTo(p.AsSpan(24));
                 SendTracked(p);
             }
-            public void Disconnect(){var p=H(5,0,LocalSid,RemoteSid);u.Send(p,p.Length,t);Thread.Sleep(20);u.Send(p,p.Length,t);}
+            public void Disconnect(){var p=Header(5,0,LocalSid,RemoteSid);udp.Send(p,p.Length,radioEndPoint);Thread.Sleep(20);udp.Send(p,p.Length,radioEndPoint);}
             public byte[] WaitFor(Func<byte[],bool> f,string n,int ms)
             {
                 var end=DateTime.UtcNow.AddMilliseconds(ms);
@@ -1542,14 +1530,14 @@ namespace TelroRen
             {
                 // A socket ReceiveTimeout of 0 means wait forever. The floor of 1 ms keeps
                 // ReceiveOne(0), as used in DrainSerialReplies, a short poll rather than a block.
-                u.Client.ReceiveTimeout=Math.Max(1,ms);
+                udp.Client.ReceiveTimeout=Math.Max(1,ms);
                 try
                 {
                     IPEndPoint? from=null;
-                    var b=u.Receive(ref from);
+                    var b=udp.Receive(ref from);
                     // Datagrams from any other address or port are dropped and look like a timeout
                     // to the caller.
-                    if(!from!.Address.Equals(t.Address)||from.Port!=t.Port)return Array.Empty<byte>();
+                    if(!from!.Address.Equals(radioEndPoint.Address)||from.Port!=radioEndPoint.Port)return Array.Empty<byte>();
                     // A 21-byte type-7 packet with byte 5 zero is the radio's ping. It is echoed
                     // back with byte 16 set to 1 and is never returned to the caller, so every
                     // stream answers pings just by being read.
@@ -1560,7 +1548,7 @@ namespace TelroRen
                         BE(r,8,LocalSid);
                         BE(r,12,RemoteSid);
                         r[16]=1;
-                        u.Send(r,r.Length,t);
+                        udp.Send(r,r.Length,radioEndPoint);
                         return Array.Empty<byte>();   // answered ping request
                     }
                     return b;
@@ -1581,9 +1569,9 @@ namespace TelroRen
             /// A 16-byte header: length at 0, type little-endian at 4, sequence at 6, then the
             /// local and remote session ids big-endian at 8 and 12.
             /// </summary>
-            static byte[] H(ushort ty,ushort s,uint l,uint r){var b=new byte[16];b[0]=16;BinaryPrimitives.WriteUInt16LittleEndian(b.AsSpan(4,2),ty);BinaryPrimitives.WriteUInt16LittleEndian(b.AsSpan(6,2),s);BE(b,8,l);BE(b,12,r);return b;}
+            static byte[] Header(ushort ty,ushort s,uint l,uint r){var b=new byte[16];b[0]=16;BinaryPrimitives.WriteUInt16LittleEndian(b.AsSpan(4,2),ty);BinaryPrimitives.WriteUInt16LittleEndian(b.AsSpan(6,2),s);BE(b,8,l);BE(b,12,r);return b;}
             static ushort LE(byte[] b,int o)=>BinaryPrimitives.ReadUInt16LittleEndian(b.AsSpan(o,2));
-            public void Dispose()=>u.Dispose();
+            public void Dispose()=>udp.Dispose();
         }
     }
 }

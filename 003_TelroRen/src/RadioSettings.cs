@@ -1,8 +1,3 @@
-using System.IO.Compression;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using NAudio.CoreAudioApi;
-
 /// <summary>
 /// Each value starts as an empty string rather than null until assigned.
 /// </summary>

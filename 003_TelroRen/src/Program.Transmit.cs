@@ -13,7 +13,7 @@ static partial class Program
         if (!acquired) return Results.Conflict(new { error = "TX/RX request in progress." });
         try
         {
-            IcomLanPhase1? active;
+            IcomLan? active;
             lock (sync) active = radio?.Connected == true ? radio : null;
             if (active == null) return Results.BadRequest(new { error = "IC-7610 LAN not connected." });
             await active.SetTransmitAsync(command == "on");
@@ -26,7 +26,7 @@ static partial class Program
     static async Task TxAudio(HttpContext ctx)
     {
         if (!ctx.WebSockets.IsWebSocketRequest) { ctx.Response.StatusCode = StatusCodes.Status400BadRequest; return; }
-        IcomLanPhase1? active;
+        IcomLan? active;
         lock (sync) active = radio?.Connected == true ? radio : null;
         if (active == null) { ctx.Response.StatusCode = StatusCodes.Status503ServiceUnavailable; await ctx.Response.WriteAsync("IC-7610 LAN not connected."); return; }
         bool acquired = await txAudioGate.WaitAsync(0);

@@ -1,10 +1,3 @@
-using System.Net.WebSockets;
-using System.Text.Json;
-using Microsoft.AspNetCore.Http.Features;
-using Microsoft.AspNetCore.WebSockets;
-using NAudio.Wave;
-using TelroRen;
-
 public sealed record MainKnobRequest(int Function, int Value);
 /// <summary>
 /// A long carries frequencies above about 2.1 GHz, which an int cannot hold.
