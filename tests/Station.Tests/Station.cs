@@ -41,12 +41,12 @@ public sealed class Station : IDisposable
 
     /// <summary>The Host started managed, as the Startup starts it; waits for port 7610.</summary>
     public Process StartHost(params (string Name, string Value)[] environment)
-        => StartServer(Dll("003_TelroRen", "net10.0-windows", "TelroRen"), Path.Combine(Root, "003_TelroRen"), 7610,
+        => StartServer(Dll("TelroRen", "net10.0-windows", "TelroRen"), Path.Combine(Root, "TelroRen"), 7610,
             [("MELDANIX_REMOTE_STARTUP_MANAGED", "1"), .. environment]);
 
     /// <summary>The Gateway; waits for port 8761.</summary>
     public Process StartGateway()
-        => StartServer(Dll("001_part", "net10.0", "Gateway"), Path.Combine(Root, "001_part"), 8761, []);
+        => StartServer(Dll("Gateway", "net10.0", "Gateway"), Path.Combine(Root, "Gateway"), 8761, []);
 
     /// <summary>What a started process has written to stdout and stderr so far.</summary>
     public string OutputOf(Process process) => started.First(s => s.Process == process).Output.ToString();
