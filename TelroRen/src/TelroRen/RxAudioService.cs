@@ -21,12 +21,12 @@ public static class RxAudioService
 
         app.Map("/api/rx-audio/stream", async ctx =>
         {
-            if (!ctx.WebSockets.IsWebSocketRequest) { ctx.Response.StatusCode = 400; return; }
+            if (!ctx.WebSockets.IsWebSocketRequest) { ctx.Response.StatusCode = StatusCodes.Status400BadRequest; return; }
             string? raw = ctx.Request.Query["device"]; int index;
             // This is checked before the upgrade because a status code can no longer be sent once
             // the WebSocket is accepted. The device list can change between the devices call and
             // this one.
-            if (!int.TryParse(raw, out index) || index < 0 || index >= NAudio.Wave.WaveIn.DeviceCount) { ctx.Response.StatusCode = 400; await ctx.Response.WriteAsync("Invalid audio input device"); return; }
+            if (!int.TryParse(raw, out index) || index < 0 || index >= NAudio.Wave.WaveIn.DeviceCount) { ctx.Response.StatusCode = StatusCodes.Status400BadRequest; await ctx.Response.WriteAsync("Invalid audio input device"); return; }
             using var socket = await ctx.WebSockets.AcceptWebSocketAsync();
             using var input = new NAudio.Wave.WaveInEvent { DeviceNumber = index, WaveFormat = new NAudio.Wave.WaveFormat(48000, 16, 2), BufferMilliseconds = 40, NumberOfBuffers = 4 };
             // A slow client keeps at most 12 packets (about 480 ms at 40 ms each). With DropOldest
